@@ -237,15 +237,18 @@ public class Rules
             Uri app = launch.Open().WaitLoaded().Address;
             List<string> loaded = new List<string>();
             List<string> cancelled = new List<string>();
+            bool shown = false;
             launch.Read(() =>
             {
                 CoreWebView2 core = launch.View.CoreWebView2;
                 core.NavigationStarting += (sender, args) => (args.Cancel ? cancelled : loaded).Add(args.Uri);
-                foreach (string uri in new[] { "http://127.0.0.1:" + (app.Port + 1) + "/", "https://127.0.0.1:" + app.Port + "/", "file:///etc/hostname", app.AbsoluteUri + "?again" })
+                core.NavigationCompleted += (sender, args) => shown |= args.IsSuccess;
+                foreach (string uri in new[] { "http://127.0.0.1:" + (app.Port + 1) + "/", "https://127.0.0.1:" + app.Port + "/", "file:///etc/hostname", app.AbsoluteUri })
                     core.Navigate(uri);
                 return 0;
             });
-            Assert.Equal(new[] { app.AbsoluteUri + "?again" }, loaded);
+            launch.WaitFor(() => shown);
+            Assert.Equal(new[] { app.AbsoluteUri }, loaded);
             Assert.Equal(3, cancelled.Count);
         }
     }
