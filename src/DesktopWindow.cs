@@ -204,7 +204,7 @@ sealed class DesktopWindow : Form
                 Directory.CreateDirectory(staging);
                 try
                 {
-                    ExtractCompact(assembly, payload, staging, token);
+                    ExtractPayload(assembly, payload, staging, token);
                     foreach (string runtime in new[] { "WebView2Loader.dll", "WebView2-LICENSE.txt", "WebView2-NOTICE.txt" })
                     {
                         using (Stream input = assembly.GetManifestResourceStream(runtime))
@@ -232,7 +232,7 @@ sealed class DesktopWindow : Form
         }
     }
 
-    private static void ExtractCompact(Assembly assembly, string payload, string staging, CancellationToken token)
+    private static void ExtractPayload(Assembly assembly, string payload, string staging, CancellationToken token)
     {
         string archive = Path.Combine(staging, "payload.7z");
         string extractor = Path.Combine(staging, "7zr.exe");
