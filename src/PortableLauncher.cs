@@ -23,6 +23,10 @@ static class PortableLauncher
         var name = new AssemblyName(args.Name).Name;
         // Returning null lets the default resolution continue for every other assembly.
         if (name != "Microsoft.Web.WebView2.Core" && name != "Microsoft.Web.WebView2.WinForms") return null;
+        // The event comes again for an assembly already loaded from its bytes; that copy is the one
+        // to use.
+        var loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => assembly.GetName().Name == name);
+        if (loaded != null) return loaded;
         // The resource name must be the bare assembly name plus ".dll", otherwise the stream is
         // null.
         using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name + ".dll"))

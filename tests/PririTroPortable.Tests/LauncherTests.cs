@@ -42,6 +42,10 @@ public class Jobs
                 Process.Start("kill", "-KILL -- -" + launcher.Id).WaitForExit();
             }
         }
+        // The runtime may ask again for an assembly that is already loaded: it gets that same copy.
+        MethodInfo resolve = Type.GetType("PortableLauncher, PririTroPortable", true).GetMethod("ResolveEmbeddedAssembly", BindingFlags.NonPublic | BindingFlags.Static);
+        object[] core = { null, new ResolveEventArgs("Microsoft.Web.WebView2.Core") };
+        Assert.Same(resolve.Invoke(null, core), resolve.Invoke(null, core));
     }
 
     [Fact]
